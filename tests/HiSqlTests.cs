@@ -1,12 +1,64 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
 using Hide;
 using Xunit;
 
+// Needs the stand-in, stubs/SqlServer, running.
 public class HiSqlTests
 {
+    HiSql sql = new HiSql(new[] { "127.0.0.1", "test", "sa", "pw" });
+
     [Fact]
-    public void ConnectionStringJoinsTheFourValues()
+    public void ConnectionStringJoinsTheFourValuesAndGetConnOpensOnIt()
     {
-        var sql = new HiSql(new[] { "srv", "db", "u", "p" });
-        Assert.Equal("Data Source=srv;Initial Catalog=db;Persist Security Info=True;User ID=u;Password=p", sql.CONNECTOIN_STRING);
+        Assert.Equal("Data Source=127.0.0.1;Initial Catalog=test;Persist Security Info=True;User ID=sa;Password=pw", sql.CONNECTOIN_STRING);
+        SqlConnection conn = sql.GetConn();
+        Assert.Equal(ConnectionState.Closed, conn.State);
+        conn.Open();
+        conn.Close();
+    }
+
+    [Fact]
+    public void ExecSqlReturnsRowsAffectedAndThrowsOnABadStatement()
+    {
+        sql.ExecSql("DROP TABLE IF EXISTS e; CREATE TABLE e (a INT)");
+        Assert.Equal(2, sql.ExecSql("INSERT INTO e VALUES (1), (2)"));
+        Assert.Throws<SqlException>(() => sql.ExecSql("SELECT * FROM nowhere"));
+    }
+
+    [Fact]
+    public void GetReaderReadsRowsAndClosesItsConnectionOnDispose()
+    {
+        // A pool of one: the second reader needs the first one's connection.
+        HiSql one = new HiSql(new[] { "127.0.0.1", "test", "sa", "pw;Max Pool Size=1" });
+        for (int i = 0; i < 2; i++)
+            using (SqlDataReader reader = one.GetReader("SELECT 7"))
+                Assert.True(reader.Read() && reader.GetInt32(0) == 7);
+    }
+
+    [Fact]
+    public void GetTableKeepsOnlyTheFirstResultSet()
+    {
+        Assert.Equal(2, sql.GetTable("SELECT 1 UNION SELECT 2; SELECT 3").Rows.Count);
+    }
+
+    [Fact]
+    public void GetScalGivesFirstColumnOfFirstRowNullForNoRowAndDBNullForNull()
+    {
+        Assert.Equal("a", sql.GetScal("SELECT 'a', 1 UNION ALL SELECT 'b', 2"));
+        Assert.Null(sql.GetScal("SELECT 1 WHERE 0"));
+        Assert.Equal(DBNull.Value, sql.GetScal("SELECT NULL"));
+    }
+
+    [Fact]
+    public void BulkCopySendsAllRows()
+    {
+        sql.ExecSql("DROP TABLE IF EXISTS b; CREATE TABLE b (n INT)");
+        DataTable dt = new DataTable();
+        dt.Columns.Add("n", typeof(int));
+        for (int i = 1; i <= 250; i++) dt.Rows.Add(i);
+        sql.BulkCopy("b", dt);
+        Assert.Equal(31375, sql.GetScal("SELECT SUM(n) FROM b"));
     }
 }
