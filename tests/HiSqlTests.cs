@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using Hide;
 using Xunit;
 
@@ -60,5 +61,15 @@ public class HiSqlTests
         for (int i = 1; i <= 250; i++) dt.Rows.Add(i);
         sql.BulkCopy("b", dt);
         Assert.Equal(31375, sql.GetScal("SELECT SUM(n) FROM b"));
+    }
+
+    [Fact]
+    public void 记录操作事件AppendsToItsRowAndChangesNoneForAMissingRow()
+    {
+        sql.ExecSql("DROP TABLE IF EXISTS 操作记录; " + File.ReadAllText("../../../../src/操作记录.sql") + "; INSERT INTO 操作记录 VALUES (1, 'a')");
+        sql.记录操作事件("b", 1);
+        sql.记录操作事件("d", 2);
+        sql.记录操作事件("c", 1);
+        Assert.Equal("a,b,c", sql.GetScal("SELECT 操作记录 FROM 操作记录 WHERE 序号=1"));
     }
 }

@@ -1,0 +1,1 @@
+CREATE TABLE 操作记录 (序号 INT PRIMARY KEY, 操作记录 NTEXT)
