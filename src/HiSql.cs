@@ -80,7 +80,15 @@ namespace Hide
             SqlCommand comm = new SqlCommand(sql, conn);
             // CloseConnection ties the connection to the reader, so disposing the reader closes
             // it; callers must always dispose the reader.
-            d_Read = comm.ExecuteReader(CommandBehavior.CloseConnection);
+            try
+            {
+                d_Read = comm.ExecuteReader(CommandBehavior.CloseConnection);
+            }
+            catch
+            {
+                conn.Close();
+                throw;
+            }
             return d_Read;
         }
         /// <summary>

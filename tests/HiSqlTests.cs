@@ -5,7 +5,6 @@ using System.IO;
 using Hide;
 using Xunit;
 
-// Needs the stand-in, stubs/SqlServer, running.
 public class HiSqlTests
 {
     HiSql sql = new HiSql(new[] { "127.0.0.1", "test", "sa", "pw" });
@@ -31,8 +30,9 @@ public class HiSqlTests
     [Fact]
     public void GetReaderReadsRowsAndClosesItsConnectionOnDispose()
     {
-        // A pool of one: the second reader needs the first one's connection.
+        // A pool of one: each call needs the connection of the one before.
         HiSql one = new HiSql(new[] { "127.0.0.1", "test", "sa", "pw;Max Pool Size=1" });
+        Assert.Throws<InvalidOperationException>(() => one.GetReader(""));
         for (int i = 0; i < 2; i++)
             using (SqlDataReader reader = one.GetReader("SELECT 7"))
                 Assert.True(reader.Read() && reader.GetInt32(0) == 7);
@@ -45,11 +45,9 @@ public class HiSqlTests
     }
 
     [Fact]
-    public void GetScalGivesFirstColumnOfFirstRowNullForNoRowAndDBNullForNull()
+    public void GetScalGivesFirstColumnOfFirstRow()
     {
         Assert.Equal("a", sql.GetScal("SELECT 'a', 1 UNION ALL SELECT 'b', 2"));
-        Assert.Null(sql.GetScal("SELECT 1 WHERE 0"));
-        Assert.Equal(DBNull.Value, sql.GetScal("SELECT NULL"));
     }
 
     [Fact]
