@@ -41,13 +41,12 @@ namespace Hide
         /// </summary>
         public int ExecSql(string sql)
         {
-            int aa = 0;
             SqlConnection conn = GetConn();
             try
             {
                 conn.Open();
                 SqlCommand comm = new SqlCommand(sql, conn);
-                aa = comm.ExecuteNonQuery();
+                return comm.ExecuteNonQuery();
 
             }
             catch
@@ -64,7 +63,6 @@ namespace Hide
                     conn.Dispose();
                 }
             }
-            return aa;
         }
         /// <summary>
         /// 获得DataReader
@@ -74,7 +72,6 @@ namespace Hide
         /// <returns>DataReader</returns>
         public SqlDataReader GetReader(string sql)
         {
-            SqlDataReader d_Read = null;
             SqlConnection conn = GetConn();
             conn.Open();
             SqlCommand comm = new SqlCommand(sql, conn);
@@ -82,14 +79,13 @@ namespace Hide
             // it; callers must always dispose the reader.
             try
             {
-                d_Read = comm.ExecuteReader(CommandBehavior.CloseConnection);
+                return comm.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch
             {
                 conn.Close();
                 throw;
             }
-            return d_Read;
         }
         /// <summary>
         /// 获取table
@@ -123,8 +119,6 @@ namespace Hide
         /// </summary>
         public object GetScal(string sql)
         {
-            object aa = null;
-
             SqlConnection conn = GetConn();
             try
             {
@@ -132,7 +126,7 @@ namespace Hide
                 SqlCommand comm = new SqlCommand(sql, conn);
                 // Null when the query returns no rows, and DBNull.Value when the first column
                 // holds SQL NULL.
-                aa = comm.ExecuteScalar();
+                return comm.ExecuteScalar();
             }
             catch (Exception ex)
             {
@@ -143,8 +137,6 @@ namespace Hide
                 conn.Close();
                 conn.Dispose();
             }
-
-            return aa;
         }
         /// <summary>
         /// 批量插入
